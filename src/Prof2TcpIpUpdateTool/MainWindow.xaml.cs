@@ -186,12 +186,12 @@ namespace Prof2TcpIpUpdateTool
                     this.Status.UpdateProgress = 0;
                     this.Status.NoOfMetersToUpdate = this.meterList.Count;
 
-                    Parallel.ForEach(this.meterList, new ParallelOptions { MaxDegreeOfParallelism = 5 }, async (meter) =>
+                    Parallel.ForEach(this.meterList, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (meter) =>
                     {
                         // nur update, wenn upgedatet werden soll, UpdateIsActive gesetzt und Update möglich ist
                         if (meter.Update && meter.UpdateIsActive && FirmwareUpdateInfoUtility.IsUpdateIsPossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion, meter.FirmwareVersion))
                         {
-                            int result = await TcpUpdate.UpdateMeter(meter);
+                            int result = TcpUpdate.UpdateMeter(meter).Result;
                             System.Console.WriteLine("Restult: " + result);
 
                             if (result == 0 && meter.Update == true)
