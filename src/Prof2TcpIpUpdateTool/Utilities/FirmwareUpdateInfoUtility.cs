@@ -21,6 +21,7 @@ namespace Prof2TcpIpUpdateTool.Utilities
 
         // Liste der Firmwareinformationen, lokal und auf dem Server im selben Format
         private const string firmwareInfoFile = "FirmwareUpdateInfo.xml";
+        private static readonly string localFirmwareInfoFile = firmwareFilePath + @"\" + firmwareInfoFile;
 
         private static readonly string updateServerUrl = ConfigurationManager.AppSettings["UpdateServerUrl"];
 
@@ -47,15 +48,13 @@ namespace Prof2TcpIpUpdateTool.Utilities
 
         public static void GetFirmwareInformationFromFile()
         {
-            string file = firmwareFilePath + @"\" + firmwareInfoFile;
-
-            if (!File.Exists(file))
+            if (!File.Exists(localFirmwareInfoFile))
             {
                 localFirmwareUpdateInfos = new List<FirmwareUpdateInfo>();
                 return;
             }
 
-            using (FileStream stream = File.OpenRead(file))
+            using (FileStream stream = File.OpenRead(localFirmwareInfoFile))
             {
                 localFirmwareUpdateInfos = (List<FirmwareUpdateInfo>)serializer.Deserialize(stream);
             }
@@ -135,7 +134,7 @@ namespace Prof2TcpIpUpdateTool.Utilities
                 }
             }
 
-            using (FileStream stream = File.Create(firmwareFilePath + @"\" + firmwareInfoFile))
+            using (FileStream stream = File.Create(localFirmwareInfoFile))
             {
                 serializer.Serialize(stream, local);
             }
