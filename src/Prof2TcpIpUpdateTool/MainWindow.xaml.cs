@@ -42,6 +42,8 @@ namespace Prof2TcpIpUpdateTool
 
         private bool actionIsActive = false;
         private object actionUpdateLock = new object();
+        // Abfragen des Update-Servers nacheinander, wie zuvor in der Warteschlange des Hauptfensters
+        private object firmwareInfoLock = new object();
 
         private string version = "0.0.0.0";
         public string Version { get { return this.version; } set { this.version = value; } }
@@ -63,18 +65,22 @@ namespace Prof2TcpIpUpdateTool
         private void GetFirmwareInfos()
         {
             // auf im Hauptfenster nicht warten lassen
-            this.Dispatcher.BeginInvoke(new Action(() =>
+            Task.Run(() =>
             {
-                FirmwareUpdateInfoUtility.GetFirmwareInformationFromFile();
-                FirmwareUpdateInfoUtility.GetFirmwareInformationOnline();
-                FirmwareUpdateInfoUtility.waitHandle.WaitOne(4000);
-                FirmwareUpdateInfoUtility.CheckIfNewFirmwareIsAvailable();
+                lock (this.firmwareInfoLock)
+                {
+                    FirmwareUpdateInfoUtility.GetFirmwareInformationFromFile();
+                    // im Thread der Oberfläche starten, dort meldet es ServerStateRefreshed
+                    this.Dispatcher.Invoke(new Action(FirmwareUpdateInfoUtility.GetFirmwareInformationOnline));
+                    FirmwareUpdateInfoUtility.waitHandle.WaitOne(4000);
+                    FirmwareUpdateInfoUtility.CheckIfNewFirmwareIsAvailable();
 
-                //neue Firmwaredatei downloaden
-                FirmwareUpdateInfoUtility.DownloadNewFirmwareFiles();                
+                    //neue Firmwaredatei downloaden
+                    FirmwareUpdateInfoUtility.DownloadNewFirmwareFiles();                
 
-                this.laCurrentVersion.Content = FirmwareUpdateInfoUtility.CurrentFirmwareVersion;
-            }));
+                    this.Dispatcher.Invoke(new Action(() => this.laCurrentVersion.Content = FirmwareUpdateInfoUtility.CurrentFirmwareVersion));
+                }
+            });
         }
         private void IpAddressValidation(object sender, TextCompositionEventArgs e)
         {
@@ -274,7 +280,6 @@ namespace Prof2TcpIpUpdateTool
             OpenFileDialog fd = new OpenFileDialog();
             fd.Filter = "CSV-Datei (*.csv)|*.csv";
 
-            this.meterList.Clear();
             if (fd.ShowDialog() == true)
             {
                 lock (actionUpdateLock)
@@ -284,6 +289,8 @@ namespace Prof2TcpIpUpdateTool
 
                     actionIsActive = true;
                 }
+
+                this.meterList.Clear();
 
                 await Task.Run(() =>
                 {

@@ -1,4 +1,6 @@
 using Prof2TcpIpUpdateTool.Viewmodel;
+using System;
+using System.IO;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -43,6 +45,21 @@ namespace Prof2TcpIpUpdateTool.Tests
             MeterViewModel gone = new MeterViewModel("127.0.0.9") { HardwareIndex = "1", FirmwareVersion = "1.0.0" };
             Assert.NotEqual(0, await TcpUpdate.UpdateMeter(gone));
             Assert.Equal("1.0.0", gone.FirmwareVersion);
+
+            // a failing tool with more error output than a pipe holds
+            string tool = Path.Combine(Environment.CurrentDirectory, "Ressourcen", "mcumgr", "mcumgr.exe");
+            string standIn = File.ReadAllText(tool);
+            File.WriteAllText(tool, "#!/usr/bin/env python3\nimport sys\nsys.stderr.write('Error: no answer\\n' * 10000)\nsys.exit(2)\n");
+            try
+            {
+                Task<int> update = TcpUpdate.UpdateMeter(ReadMeter("127.0.0.2"));
+                Assert.Same(update, await Task.WhenAny(update, Task.Delay(10000)));
+                Assert.Equal(2, await update);
+            }
+            finally
+            {
+                File.WriteAllText(tool, standIn);
+            }
         }
     }
 }

@@ -31,7 +31,9 @@ namespace Prof2TcpIpUpdateTool
                 Console.WriteLine(@"-t 3 --conntype udp --connstring=" + meter.IpAddress + ":" + meter.IpUpdatePort + @" image list");
                 Process process = CreateUpdateProcess(@"-t 3 --conntype udp --connstring=" + meter.IpAddress + ":" + meter.IpUpdatePort + @" image list");
                 process.Start();
+                Task<string> errorOutput = process.StandardError.ReadToEndAsync();
                 Console.WriteLine(process.StandardOutput.ReadToEnd());
+                Console.WriteLine(errorOutput.Result);
                 process.WaitForExit();
                 return process.ExitCode;
             });
@@ -45,7 +47,9 @@ namespace Prof2TcpIpUpdateTool
                 Console.WriteLine(@"-t 20 --conntype udp --connstring=" + meter.IpAddress + ":" + meter.IpUpdatePort + @" image upload """ + firmwareFilePath + @"\" + firmwareUpdateInfo.FirmwareFile + @"""");
                 Process process = CreateUpdateProcess(@"-t 20 --conntype udp --connstring=" + meter.IpAddress + ":" + meter.IpUpdatePort + @" image upload """ + firmwareFilePath + @"\" + firmwareUpdateInfo.FirmwareFile + @"""");
                 process.Start();
+                Task<string> errorOutput = process.StandardError.ReadToEndAsync();
                 Console.WriteLine(process.StandardOutput.ReadToEnd());
+                Console.WriteLine(errorOutput.Result);
                 process.WaitForExit();
                 return process.ExitCode;
             });
@@ -58,7 +62,9 @@ namespace Prof2TcpIpUpdateTool
             {
                 Process process = CreateUpdateProcess(@"--conntype udp --connstring=" + meter.IpAddress + ":" + meter.IpUpdatePort + @" image confirm " + firmwareUpdateInfo.FirmwareHash);
                 process.Start();
+                Task<string> errorOutput = process.StandardError.ReadToEndAsync();
                 Console.WriteLine(process.StandardOutput.ReadToEnd());
+                Console.WriteLine(errorOutput.Result);
                 process.WaitForExit();
                 return process.ExitCode;
             });
@@ -71,7 +77,9 @@ namespace Prof2TcpIpUpdateTool
             {
                 Process process = CreateUpdateProcess(@"--conntype udp --connstring=" + meter.IpAddress + ":" + meter.IpUpdatePort + @" reset");
                 process.Start();
+                Task<string> errorOutput = process.StandardError.ReadToEndAsync();
                 Console.WriteLine(process.StandardOutput.ReadToEnd());
+                Console.WriteLine(errorOutput.Result);
                 process.WaitForExit();
                 return process.ExitCode;
             });
