@@ -195,7 +195,7 @@ namespace Prof2TcpIpUpdateTool
                     Parallel.ForEach(this.meterList, new ParallelOptions { MaxDegreeOfParallelism = 5 }, (meter) =>
                     {
                         // nur update, wenn upgedatet werden soll, UpdateIsActive gesetzt und Update möglich ist
-                        if (meter.Update && meter.UpdateIsActive && FirmwareUpdateInfoUtility.IsUpdateIsPossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion, meter.FirmwareVersion))
+                        if (meter.Update && meter.UpdateIsActive && FirmwareUpdateInfoUtility.IsUpdatePossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion, meter.FirmwareVersion))
                         {
                             int result = TcpUpdate.UpdateMeter(meter).Result;
                             System.Console.WriteLine("Restult: " + result);
@@ -238,7 +238,7 @@ namespace Prof2TcpIpUpdateTool
 
             MeterViewModel selectedMeter = (MeterViewModel)this.dgMeterList.SelectedItem;
 
-            if (selectedMeter != null && TcpIpMeter.VerifyIpAddress(selectedMeter.IpAddress) && selectedMeter.Update && selectedMeter.UpdateIsActive && FirmwareUpdateInfoUtility.IsUpdateIsPossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(selectedMeter.HardwareIndex).ActualFirmwareVersion, selectedMeter.FirmwareVersion))
+            if (selectedMeter != null && TcpIpMeter.VerifyIpAddress(selectedMeter.IpAddress) && selectedMeter.Update && selectedMeter.UpdateIsActive && FirmwareUpdateInfoUtility.IsUpdatePossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(selectedMeter.HardwareIndex).ActualFirmwareVersion, selectedMeter.FirmwareVersion))
             {
                 await TcpUpdate.UpdateMeter(selectedMeter);
             }
@@ -486,7 +486,7 @@ namespace Prof2TcpIpUpdateTool
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMULightGreen"];
                     }
-                    else if (FirmwareUpdateInfoUtility.IsUpdateIsPossible(localFirmwareVersion, tag.FirmwareVersion))
+                    else if (FirmwareUpdateInfoUtility.IsUpdatePossible(localFirmwareVersion, tag.FirmwareVersion))
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMUSunsetOrange"];
                     }
@@ -520,7 +520,7 @@ namespace Prof2TcpIpUpdateTool
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMULightGreen"];
                     }
-                    else if (FirmwareUpdateInfoUtility.IsUpdateIsPossible(localFirmwareVersion, tag.FirmwareVersion))
+                    else if (FirmwareUpdateInfoUtility.IsUpdatePossible(localFirmwareVersion, tag.FirmwareVersion))
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMUSunsetOrange"];
                     }       
@@ -582,7 +582,7 @@ namespace Prof2TcpIpUpdateTool
         {
             foreach (MeterViewModel meter in this.meterList)
             {
-                if (meter.HardwareIndex != null && meter.HardwareIndex != "" && FirmwareUpdateInfoUtility.IsUpdateIsPossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion, meter.FirmwareVersion) && meter.UpdateIsActive == true)
+                if (meter.HardwareIndex != null && meter.HardwareIndex != "" && FirmwareUpdateInfoUtility.IsUpdatePossible(FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion, meter.FirmwareVersion) && meter.UpdateIsActive == true)
                     meter.Update = true;
             }
         }

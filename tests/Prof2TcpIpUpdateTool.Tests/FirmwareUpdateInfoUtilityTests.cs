@@ -87,15 +87,15 @@ namespace Prof2TcpIpUpdateTool.Tests
         }
 
         [Fact]
-        public void IsUpdateIsPossibleComparesVersionsPartByPart()
+        public void IsUpdatePossibleComparesVersionsPartByPart()
         {
-            Assert.True(FirmwareUpdateInfoUtility.IsUpdateIsPossible("1.10.0", "1.9.0"));
-            Assert.True(FirmwareUpdateInfoUtility.IsUpdateIsPossible("2.0.0", "1.99.99"));
-            Assert.False(FirmwareUpdateInfoUtility.IsUpdateIsPossible("1.9.0", "1.10.0"));
-            Assert.False(FirmwareUpdateInfoUtility.IsUpdateIsPossible("1.1.0", "1.1.0"));
-            Assert.False(FirmwareUpdateInfoUtility.IsUpdateIsPossible(null, "1.0.0"));
-            Assert.False(FirmwareUpdateInfoUtility.IsUpdateIsPossible("1.1.0", null));
-            Assert.False(FirmwareUpdateInfoUtility.IsUpdateIsPossible("neu", "1.0.0"));
+            Assert.True(FirmwareUpdateInfoUtility.IsUpdatePossible("1.10.0", "1.9.0"));
+            Assert.True(FirmwareUpdateInfoUtility.IsUpdatePossible("2.0.0", "1.99.99"));
+            Assert.False(FirmwareUpdateInfoUtility.IsUpdatePossible("1.9.0", "1.10.0"));
+            Assert.False(FirmwareUpdateInfoUtility.IsUpdatePossible("1.1.0", "1.1.0"));
+            Assert.False(FirmwareUpdateInfoUtility.IsUpdatePossible(null, "1.0.0"));
+            Assert.False(FirmwareUpdateInfoUtility.IsUpdatePossible("1.1.0", null));
+            Assert.False(FirmwareUpdateInfoUtility.IsUpdatePossible("neu", "1.0.0"));
         }
     }
 }

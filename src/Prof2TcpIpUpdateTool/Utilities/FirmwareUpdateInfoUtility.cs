@@ -105,7 +105,7 @@ namespace Prof2TcpIpUpdateTool.Utilities
             newFirmwareUpdateInfos = onlineFirmwareUpdateInfos.Where(online =>
             {
                 FirmwareUpdateInfo local = GetLocalFirmwareUpdateInfo(online.HardwareIndex);
-                return local.FirmwareFile == null || IsUpdateIsPossible(online.ActualFirmwareVersion, local.ActualFirmwareVersion);
+                return local.FirmwareFile == null || IsUpdatePossible(online.ActualFirmwareVersion, local.ActualFirmwareVersion);
             }).ToList();
         }
 
@@ -153,7 +153,7 @@ namespace Prof2TcpIpUpdateTool.Utilities
         /// <summary>
         /// true, wenn newVersion höher ist als currentVersion (Teil für Teil als Zahlen: 1.10.0 > 1.9.0)
         /// </summary>
-        public static bool IsUpdateIsPossible(string newVersion, string currentVersion)
+        public static bool IsUpdatePossible(string newVersion, string currentVersion)
         {
             return Version.TryParse(newVersion, out Version newer) && Version.TryParse(currentVersion, out Version current) && newer > current;
         }
