@@ -126,14 +126,14 @@ namespace Prof2TcpIpUpdateTool
         
         private void bAssignPasswordToAllMeters(object sender, RoutedEventArgs e)
         {
-            MeterViewModel selectedTag = (MeterViewModel)this.dgMeterList.SelectedItem;
+            MeterViewModel selectedMeter = (MeterViewModel)this.dgMeterList.SelectedItem;
 
-            if (selectedTag == null)
+            if (selectedMeter == null)
             {
                 return;
             }
 
-            string password = selectedTag.RawPassword;
+            string password = selectedMeter.RawPassword;
 
             for (int i = 0; i < this.meterList.Count; i++)
             {
@@ -147,26 +147,26 @@ namespace Prof2TcpIpUpdateTool
         /// </summary>
         private void bDeleteMeterFromList(object sender, RoutedEventArgs e)
         {
-            MeterViewModel selectedTag = (MeterViewModel)this.dgMeterList.SelectedItem;
+            MeterViewModel selectedMeter = (MeterViewModel)this.dgMeterList.SelectedItem;
 
-            if (selectedTag == null)
+            if (selectedMeter == null)
             {
                 return;
             }
 
-            int tagIndex = -1;
+            int meterIndex = -1;
 
             for (int i = 0; i < this.meterList.Count; i++)
             {
-                if (this.meterList[i].IpAddress == selectedTag.IpAddress)
+                if (this.meterList[i].IpAddress == selectedMeter.IpAddress)
                 {
-                    tagIndex = i;
+                    meterIndex = i;
                     break;
                 }
             }
 
-            if (tagIndex != -1)
-                this.meterList.RemoveAt(tagIndex);
+            if (meterIndex != -1)
+                this.meterList.RemoveAt(meterIndex);
         }
 
 
@@ -251,28 +251,28 @@ namespace Prof2TcpIpUpdateTool
 
         private void bUpdateMeterInfo(object sender, RoutedEventArgs e)
         {
-            MeterViewModel selectedTag = (MeterViewModel)this.dgMeterList.SelectedItem;
+            MeterViewModel selectedMeter = (MeterViewModel)this.dgMeterList.SelectedItem;
 
-            if (selectedTag == null)
+            if (selectedMeter == null)
             {
                 return;
             }
 
-            int tagIndex = -1;
+            int meterIndex = -1;
 
             for (int i = 0; i < this.meterList.Count; i++)
             {
-                if (this.meterList[i].IpAddress == selectedTag.IpAddress)
+                if (this.meterList[i].IpAddress == selectedMeter.IpAddress)
                 {
-                    tagIndex = i;
+                    meterIndex = i;
                     break;
                 }
             }
 
-            if (tagIndex != -1)
+            if (meterIndex != -1)
             {
-                this.meterList[tagIndex].GetMeterAttributes();
-                System.Console.WriteLine(this.meterList[tagIndex].IsPasswordProtected);
+                this.meterList[meterIndex].GetMeterAttributes();
+                System.Console.WriteLine(this.meterList[meterIndex].IsPasswordProtected);
             }
         }
         private async void bLoadMeterlist_Click(object sender, RoutedEventArgs e)
@@ -471,22 +471,22 @@ namespace Prof2TcpIpUpdateTool
         {
             DataGridRow row = e.Row;
 
-            if (row.DataContext is MeterViewModel tag)
+            if (row.DataContext is MeterViewModel meter)
             {
-                if (tag.FirmwareVersion == null)
+                if (meter.FirmwareVersion == null)
                 {
                     row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMULightBlue"];
                 }
                 else
                 {
                     // ggf. anhand des Hardware-Index die richtige Firmware herausfinden
-                    string localFirmwareVersion = FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(tag.HardwareIndex).ActualFirmwareVersion;
+                    string localFirmwareVersion = FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion;
 
-                    if (tag.FirmwareVersion == localFirmwareVersion)
+                    if (meter.FirmwareVersion == localFirmwareVersion)
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMULightGreen"];
                     }
-                    else if (FirmwareUpdateInfoUtility.IsUpdatePossible(localFirmwareVersion, tag.FirmwareVersion))
+                    else if (FirmwareUpdateInfoUtility.IsUpdatePossible(localFirmwareVersion, meter.FirmwareVersion))
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMUSunsetOrange"];
                     }
@@ -505,22 +505,22 @@ namespace Prof2TcpIpUpdateTool
         {
             DataGridRow row = e.Row;
 
-            if (row.DataContext is MeterViewModel tag)
+            if (row.DataContext is MeterViewModel meter)
             {
-                if (tag.FirmwareVersion == null)
+                if (meter.FirmwareVersion == null)
                 {
                     row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMULightBlue"];
                 }
                 else
                 {
                     // ggf. anhand des Hardware-Index die richtige Firmware herausfinden
-                    string localFirmwareVersion = FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(tag.HardwareIndex).ActualFirmwareVersion;
+                    string localFirmwareVersion = FirmwareUpdateInfoUtility.GetLocalFirmwareUpdateInfo(meter.HardwareIndex).ActualFirmwareVersion;
 
-                    if (tag.FirmwareVersion == localFirmwareVersion)
+                    if (meter.FirmwareVersion == localFirmwareVersion)
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMULightGreen"];
                     }
-                    else if (FirmwareUpdateInfoUtility.IsUpdatePossible(localFirmwareVersion, tag.FirmwareVersion))
+                    else if (FirmwareUpdateInfoUtility.IsUpdatePossible(localFirmwareVersion, meter.FirmwareVersion))
                     {
                         row.Background = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["colorEMUSunsetOrange"];
                     }       
@@ -589,16 +589,16 @@ namespace Prof2TcpIpUpdateTool
 
         private void bShowInBrowser(object sender, RoutedEventArgs e)
         {
-            MeterViewModel selectedTag = (MeterViewModel)this.dgMeterList.SelectedItem;
+            MeterViewModel selectedMeter = (MeterViewModel)this.dgMeterList.SelectedItem;
 
-            if (selectedTag == null)
+            if (selectedMeter == null)
             {
                 return;
             }
 
-            if (TcpIpMeter.VerifyIpAddress(selectedTag.IpAddress))
+            if (TcpIpMeter.VerifyIpAddress(selectedMeter.IpAddress))
             {
-                string link = "http://" + selectedTag.IpAddress;
+                string link = "http://" + selectedMeter.IpAddress;
                 Process.Start(link);
             }
         }
