@@ -3,7 +3,6 @@ using Prof2TcpIpUpdateTool.Networkscan;
 using Prof2TcpIpUpdateTool.Utilities;
 using Prof2TcpIpUpdateTool.Viewmodel;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -211,7 +210,7 @@ namespace Prof2TcpIpUpdateTool
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show(ex.Message.ToString());
+                    MessageBox.Show(ex.Message);
                 }
             });
 
@@ -539,7 +538,6 @@ namespace Prof2TcpIpUpdateTool
         private void dgMeterList_Sorting(object sender, DataGridSortingEventArgs e)
         {
             DataGridColumn column = e.Column;
-            IComparer comparer = null;
 
             // only modify the sorting used in the ip address column
             if (column.SortMemberPath != "IpAddress")
@@ -551,9 +549,7 @@ namespace Prof2TcpIpUpdateTool
             column.SortDirection = direction;
 
             ListCollectionView lcv = (ListCollectionView)System.Windows.Data.CollectionViewSource.GetDefaultView(this.meterList);
-            comparer = new IpAddressSort(direction);
-
-            lcv.CustomSort = comparer;
+            lcv.CustomSort = new IpAddressSort(direction);
         }
 
         private void btRefreshServerState_Click(object sender, RoutedEventArgs e)
